@@ -71,7 +71,7 @@ namespace Deb2Igel {
 
                             progressbar.Value += 20;
                             Targetpath = "\\app\\custompart-" + appname_textbox.Text.ToLower();
-                            Datatar = "#!/bin/sh\r\n\r\nACTION=\"custompart-" + appname_textbox.Text.ToLower() + "_${1}\"\r\n\r\n# mount point path\r\nMP=$(get custom_partition.mountpoint)\r\n\r\n# custom partition path\r\nCP=\"${MP}/" + appname_textbox.Text.ToLower() + "\"";
+                            Datatar = "#!/bin/sh\n\nACTION=\"custompart-" + appname_textbox.Text.ToLower() + "_${1}\"\n\n# mount point path\nMP=$(get custom_partition.mountpoint)\n\n# custom partition path\nCP=\"${MP}/" + appname_textbox.Text.ToLower() + "\"";
 
                             // Check if app has binary
                             if(Directory.Exists(Basepath + "\\app\\" + appname_textbox.Text.ToLower() + "\\usr\\bin")) {
@@ -83,11 +83,11 @@ namespace Deb2Igel {
                                     var Exe_Split = Exe.Split('\\');
                                     Exe = Exe_Split[Exe_Split.Length - 1];
 
-                                    Datatar += "\r\n# only needed if application has an executable\r\nBIN=\"/usr/bin/" + Exe + "\"";
+                                    Datatar += "\n# only needed if application has an executable\nBIN=\"/usr/bin/" + Exe + "\"";
                                 }
                             }
 
-                            Datatar += "\r\n# output to systemlog with ID amd tag\r\nLOGGER=\"logger -it ${ACTION}\"\r\n\r\necho \"Starting\" | $LOGGER\r\n\r\ncase \"$1\" in\r\ninit)\r\n        # Linking files and folders on proper path\r\n\tfind ${CP} | while read LINE\r\n        do\r\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\r\n                if [ ! -z \"${DEST}\" -a ! -e \"${DEST}\" ]; then\r\n# Remove the last slash, if it is a dir\r\n                        [ -d $LINE ] && DEST=$(echo \"${DEST}\" | sed -e \"s/\\/$//g\") | $LOGGER\r\n                        if [ ! -z \"${DEST}\" ]; then\r\n                                ln -sv \"${LINE}\" \"${DEST}\" | $LOGGER\r\n                         fi\r\n                fi\r\n        done\r\n;;\r\n                            stop)\r\n        # unlink linked files\r\n\t    find ${CP} | while read LINE\r\n            do\r\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\r\n\t\t    unlink $DEST | $LOGGER\r\n        done\r\n;;\r\n                            esac\r\n\r\n                            echo \"Finished\" | $LOGGER\r\n\r\n                            exit 0\r\n";
+                            Datatar += "\n# output to systemlog with ID amd tag\nLOGGER=\"logger -it ${ACTION}\"\n\necho \"Starting\" | $LOGGER\n\ncase \"$1\" in\ninit)\n        # Linking files and folders on proper path\n\tfind ${CP} | while read LINE\n        do\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\n                if [ ! -z \"${DEST}\" -a ! -e \"${DEST}\" ]; then\n# Remove the last slash, if it is a dir\n                        [ -d $LINE ] && DEST=$(echo \"${DEST}\" | sed -e \"s/\\/$//g\") | $LOGGER\n                        if [ ! -z \"${DEST}\" ]; then\n                                ln -sv \"${LINE}\" \"${DEST}\" | $LOGGER\n                         fi\n                fi\n        done\n;;\n                            stop)\n        # unlink linked files\n\t    find ${CP} | while read LINE\n            do\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\n\t\t    unlink $DEST | $LOGGER\n        done\n;;\n                            esac\n\n                            echo \"Finished\" | $LOGGER\n\n                            exit 0\n";
                             System.IO.File.WriteAllText(Basepath + Targetpath, Datatar);
 
                             Size = (Convert.ToDouble(GetDirectorySize(Basepath + "\\app", true)) / (1024 * 1024) * 1.5);    // Calculate the size of the package
