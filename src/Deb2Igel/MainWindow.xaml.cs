@@ -55,14 +55,14 @@ namespace Deb2Igel {
 
                                 File.Entries[0].Extract(m);
 
-                                using(var ffile = new SevenZipExtractor.ArchiveFile(m, SevenZipExtractor.SevenZipFormat.Tar)) {
+                                using(var tarFile = new SevenZipExtractor.ArchiveFile(m, SevenZipExtractor.SevenZipFormat.Tar)) {
                                     // Extract all files
-                                    foreach(var ltest in ffile.Entries) {
+                                    foreach(var entry in tarFile.Entries) {
                                         try {
-                                            var entryPath = GetEntryPath(Basepath + "\\app\\" + appname_textbox.Text.ToLower(), ltest.FileName);
+                                            var entryPath = GetEntryPath(Basepath + "\\app\\" + appname_textbox.Text.ToLower(), entry.FileName);
 
                                             if(entryPath != null) {
-                                                ltest.Extract(entryPath, true);
+                                                entry.Extract(entryPath, true);
                                             }
                                         } catch { }
                                     }
