@@ -23,9 +23,9 @@ namespace Deb2Igel {
                             var Basepath = "";
                             var Targetdeb = "";
                             var Targetpath = "";
-                            var Datatar = "";
+                            var Script = "";
                             string Exe = null;
-                            var Execontent = "";
+                            var Readme = "";
                             var Content = new List<string>();
                             var Icon = new List<string>();
                             var Size = 0.0;
@@ -71,7 +71,7 @@ namespace Deb2Igel {
 
                             progressbar.Value += 20;
                             Targetpath = "\\app\\custompart-" + appname_textbox.Text.ToLower();
-                            Datatar = "#!/bin/sh\n\nACTION=\"custompart-" + appname_textbox.Text.ToLower() + "_${1}\"\n\n# mount point path\nMP=$(get custom_partition.mountpoint)\n\n# custom partition path\nCP=\"${MP}/" + appname_textbox.Text.ToLower() + "\"";
+                            Script = "#!/bin/sh\n\nACTION=\"custompart-" + appname_textbox.Text.ToLower() + "_${1}\"\n\n# mount point path\nMP=$(get custom_partition.mountpoint)\n\n# custom partition path\nCP=\"${MP}/" + appname_textbox.Text.ToLower() + "\"";
 
                             // Check if app has binary
                             if(Directory.Exists(Basepath + "\\app\\" + appname_textbox.Text.ToLower() + "\\usr\\bin")) {
@@ -83,12 +83,12 @@ namespace Deb2Igel {
                                     var Exe_Split = Exe.Split('\\');
                                     Exe = Exe_Split[Exe_Split.Length - 1];
 
-                                    Datatar += "\n# only needed if application has an executable\nBIN=\"/usr/bin/" + Exe + "\"";
+                                    Script += "\n# only needed if application has an executable\nBIN=\"/usr/bin/" + Exe + "\"";
                                 }
                             }
 
-                            Datatar += "\n# output to systemlog with ID amd tag\nLOGGER=\"logger -it ${ACTION}\"\n\necho \"Starting\" | $LOGGER\n\ncase \"$1\" in\ninit)\n        # Linking files and folders on proper path\n\tfind ${CP} | while read LINE\n        do\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\n                if [ ! -z \"${DEST}\" -a ! -e \"${DEST}\" ]; then\n# Remove the last slash, if it is a dir\n                        [ -d $LINE ] && DEST=$(echo \"${DEST}\" | sed -e \"s/\\/$//g\") | $LOGGER\n                        if [ ! -z \"${DEST}\" ]; then\n                                ln -sv \"${LINE}\" \"${DEST}\" | $LOGGER\n                         fi\n                fi\n        done\n;;\n                            stop)\n        # unlink linked files\n\t    find ${CP} | while read LINE\n            do\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\n\t\t    unlink $DEST | $LOGGER\n        done\n;;\n                            esac\n\n                            echo \"Finished\" | $LOGGER\n\n                            exit 0\n";
-                            System.IO.File.WriteAllText(Basepath + Targetpath, Datatar);
+                            Script += "\n# output to systemlog with ID amd tag\nLOGGER=\"logger -it ${ACTION}\"\n\necho \"Starting\" | $LOGGER\n\ncase \"$1\" in\ninit)\n        # Linking files and folders on proper path\n\tfind ${CP} | while read LINE\n        do\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\n                if [ ! -z \"${DEST}\" -a ! -e \"${DEST}\" ]; then\n# Remove the last slash, if it is a dir\n                        [ -d $LINE ] && DEST=$(echo \"${DEST}\" | sed -e \"s/\\/$//g\") | $LOGGER\n                        if [ ! -z \"${DEST}\" ]; then\n                                ln -sv \"${LINE}\" \"${DEST}\" | $LOGGER\n                         fi\n                fi\n        done\n;;\n                            stop)\n        # unlink linked files\n\t    find ${CP} | while read LINE\n            do\n                                DEST=$(echo -n \"${LINE}\" | sed -e \"s|${CP}||g\")\n\t\t    unlink $DEST | $LOGGER\n        done\n;;\n                            esac\n\n                            echo \"Finished\" | $LOGGER\n\n                            exit 0\n";
+                            System.IO.File.WriteAllText(Basepath + Targetpath, Script);
 
                             Size = (Convert.ToDouble(GetDirectorySize(Basepath + "\\app", true)) / (1024 * 1024) * 1.5);    // Calculate the size of the package
                             Icon = new List<string>(Directory.GetFiles(Basepath + "\\app", "*.png", SearchOption.AllDirectories));
@@ -111,20 +111,20 @@ namespace Deb2Igel {
                             System.IO.File.WriteAllLines(Basepath + "\\" + appname_textbox.Text.ToLower() + ".inf", Content);
 
                             //Create README.md
-                            Execontent = "IGEL PACKAGE INFO\r\n==========================\r\nfile = \"" + appname_textbox.Text.ToLower() + "_" + appversion_textbox.Text + ".tar.bz2\"\r\nversion = \"" + appversion_textbox.Text + "_igel" + igelbuild_textbox.Text + "\"\r\nsize = \"" + Convert.ToInt64(Math.Ceiling(Size)).ToString() + "M\"\r\nname = \"" + appname_textbox.Text.ToLower() + "\"\r\nminfw = \"11.01.100\"\r\n\r\nUMS Settings:\r\n==========================\r\nInitializing Action -> /\"enter your mountpoint\"/custompart-" + appname_textbox.Text.ToLower() + " init\r\nFinalizing Action -> /\"enter your mountpoint\"/custompart-" + appname_textbox.Text.ToLower() + " stop";
+                            Readme = "IGEL PACKAGE INFO\r\n==========================\r\nfile = \"" + appname_textbox.Text.ToLower() + "_" + appversion_textbox.Text + ".tar.bz2\"\r\nversion = \"" + appversion_textbox.Text + "_igel" + igelbuild_textbox.Text + "\"\r\nsize = \"" + Convert.ToInt64(Math.Ceiling(Size)).ToString() + "M\"\r\nname = \"" + appname_textbox.Text.ToLower() + "\"\r\nminfw = \"11.01.100\"\r\n\r\nUMS Settings:\r\n==========================\r\nInitializing Action -> /\"enter your mountpoint\"/custompart-" + appname_textbox.Text.ToLower() + " init\r\nFinalizing Action -> /\"enter your mountpoint\"/custompart-" + appname_textbox.Text.ToLower() + " stop";
 
                             if(Exe != null) {
-                                Execontent += "\nCommand -> " + Exe;
+                                Readme += "\nCommand -> " + Exe;
                             }
 
-                            Execontent += "\r\n\r\nIcon Name(s):\r\n==========================\r\n";
+                            Readme += "\r\n\r\nIcon Name(s):\r\n==========================\r\n";
 
                             foreach(var item in Icon) {
-                                Execontent += item + "\n";
+                                Readme += item + "\n";
                             }
 
-                            Execontent += "\n\nFor more information about UMS settings see https://kb.igel.com/igelos-11.04/en/creating-a-profile-for-the-custom-partition-32868992.html";
-                            System.IO.File.WriteAllText(Basepath + "\\README.md", Execontent);
+                            Readme += "\n\nFor more information about UMS settings see https://kb.igel.com/igelos-11.04/en/creating-a-profile-for-the-custom-partition-32868992.html";
+                            System.IO.File.WriteAllText(Basepath + "\\README.md", Readme);
 
                             //Clean Up
                             System.IO.File.Delete(Basepath + "\\data.tar.xz");
